@@ -35,13 +35,6 @@ namespace Subassembly
                     if (dllUpdateTime < templateUpdateTime)
                         compileProxyDll = true;
                 }
-                else
-                {
-                    // Without the template there is nothing to build from, so an existing library
-                    // is left as it is and no methods are bound; every call on the instance will
-                    // then fail on a null MethodInfo.
-                    return;
-                }
             }
 
             if (compileProxyDll)

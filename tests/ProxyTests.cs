@@ -73,6 +73,15 @@ namespace Subassembly.Tests
         }
 
         [Fact]
+        public void WithoutTheTemplateTheExistingProxyIsUsed()
+        {
+            Start();
+            File.Delete(TemplateFile);
+
+            Assert.Equal("Draw" + Values + "\n", Start("Draw"));
+        }
+
+        [Fact]
         public void ATemplateThatDoesNotCompileLeavesNoProxy()
         {
             Start();
