@@ -65,9 +65,8 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load, lookup or construction failure is swallowed, leaving the method fields
-            // null, so the failure only shows later as a NullReferenceException in Draw or the Get
-            // methods.
+            // Any load, lookup or construction failure aborts, through the static constructor, the
+            // whole type, with its cause kept as the inner exception.
             try
             {
                 Assembly assembly;
@@ -81,8 +80,9 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(proxyType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new ApplicationException("Failed to load the proxy library!", ex);
             }
         }
 
