@@ -112,22 +112,22 @@ namespace Subassembly
         /// </summary>
         public void Draw() 
         {
-            _DrawMethod.Invoke(_subassemblyProxy, (object[])null);
+            _DrawMethod.Invoke(_subassemblyProxy, null);
         }
 
         public void GetLogicalNames() 
         {
-            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, (object[])null);
+            _GetLogicalNamesMethod.Invoke(_subassemblyProxy, null);
         }
 
         public void GetOutputParameters() 
         {
-            _GetOutputParametersMethod.Invoke(_subassemblyProxy, (object[])null);
+            _GetOutputParametersMethod.Invoke(_subassemblyProxy, null);
         }
 
         public void GetInputParameters() 
         {
-            _GetInputParametersMethod.Invoke(_subassemblyProxy, (object[])null);
+            _GetInputParametersMethod.Invoke(_subassemblyProxy, null);
         }
 
         private static object _subassemblyProxy = null;
